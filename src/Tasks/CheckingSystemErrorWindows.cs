@@ -1,0 +1,57 @@
+using System;
+using System.Threading;
+using log4net;
+using WindowsHelper;
+
+namespace Garvifen.Terminal.Watchdog.Tasks
+{
+    public class CheckingSystemErrorWindows : BaseTask
+    {
+        protected static readonly ILog Log = LogManager.GetLogger("CheckingSystemErrorWindows");
+
+        public override string TaskName => "CheckingSystemErrorWindows";
+
+        static DateTime _stampErrorWindow;
+        int clickOnceDelay;
+
+        protected override void Routine()
+        {
+            if (_stampErrorWindow <= DateTime.Now)
+            {
+                var isWindowClickOnce = CheckErrorWindows();
+
+                _stampErrorWindow = DateTime.Now + TimeSpan.FromMilliseconds(clickOnceDelay);
+
+                if (isWindowClickOnce)
+                {
+                    Thread.Sleep(5000);
+                    return;
+                }
+            }
+        }
+
+        public override void Run()
+        {
+            clickOnceDelay = Main.Default.ErrorWindowDelay;
+            base.Run();
+        }
+
+        public static bool CheckErrorWindows()
+        {
+            try
+            {
+                if (WindowManager.PushErrorWindowOKButton(out var header, out var againWithOK))
+                {
+                    Log.Info($"Знайдено вікно \"{header}\" і клікнуто {(againWithOK ? "close" : "OK")}.");
+                    return true;
+                }
+            }
+            catch (Exception e)
+            {
+                Log.ErrorFormat(e.Message, e);
+            }
+
+            return false;
+        }
+    }
+}
