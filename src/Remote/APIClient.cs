@@ -61,7 +61,7 @@ namespace Garvifen.Terminal.Watchdog.Remote
 
         private static Address[] GetAddresses(string[] addressesURL)
         {
-            addressesURL = addressesURL.Union(GetConfigAddresses()).ToArray();
+            addressesURL = GetConfigAddresses().Union(addressesURL).ToArray();
             Address[] res = new Address[addressesURL.Length];
             for (int i = 0; i < addressesURL.Length; i++)
             {

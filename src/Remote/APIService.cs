@@ -87,11 +87,7 @@ namespace Garvifen.Terminal.Watchdog.Remote
                 return;
 
             var response = ArchiverSerializer.ArchiveObject(data);
-            Client.PostFile(APIClient.SaveWatchDogCommandLogs, fileName, response, new Parameter
-            {
-                Name = "id",
-                Value = watchDogCommandId
-            });
+            Client.PostFile(APIClient.SaveWatchDogCommandLogs, fileName, response, new Parameter("id", watchDogCommandId, ParameterType.QueryString));
         }
         
         /// <summary>
