@@ -71,20 +71,12 @@ namespace Watchdog.Tests
             return server;
         }
 
-        [Fact]
-        public void RemoteControllerTaskSendsTheLogAndTheInfo()
+        /// <summary>
+        /// Runs RemoteControllerTask against the stand-in until none of the commands is New.
+        /// </summary>
+        private List<Command> RunCommands(params Command[] commands)
         {
-            var log = new FileAppender { File = Path.Combine(_folder, "Watchdog.log"), Layout = new SimpleLayout() };
-            log.ActivateOptions();
-            BasicConfigurator.Configure(log);
-            var marker = Guid.NewGuid().ToString();
-            LogManager.GetLogger("Tests").Info(marker);
-
-            var server = StartServer(new List<Command>
-            {
-                new Command { Id = 7, Type = CommandType.SendLogs },
-                new Command { Id = 8, Type = CommandType.SendInfo },
-            });
+            var server = StartServer(commands.ToList());
             Main.Default["KioskApiUrls"] = _prefix;
             var task = new RemoteControllerTask();
             try
@@ -98,12 +90,38 @@ namespace Watchdog.Tests
             {
                 task.Stop();
                 server.Stop();
-                log.Close();
+            }
+            return server.Commands;
+        }
+
+        [Fact]
+        public void RemoteControllerTaskSendsTheLogAndTheInfo()
+        {
+            var log = new FileAppender { File = Path.Combine(_folder, "Watchdog.log"), Layout = new SimpleLayout() };
+            log.ActivateOptions();
+            BasicConfigurator.Configure(log);
+            var marker = Guid.NewGuid().ToString();
+            LogManager.GetLogger("Tests").Info(marker);
+            try
+            {
+                Assert.All(RunCommands(new Command { Id = 7, Type = CommandType.SendLogs }, new Command { Id = 8, Type = CommandType.SendInfo }),
+                    x => Assert.Equal(CommandStatus.Executed, x.Status));
+            }
+            finally
+            {
+                LogManager.ResetConfiguration();
             }
 
-            Assert.All(server.Commands, x => Assert.Equal(CommandStatus.Executed, x.Status));
             Assert.Contains(marker, File.ReadAllText(Path.Combine(_folder, "received", "7-Watchdog.log")));
             Assert.Contains(typeof(Main).Assembly.GetName().Version.ToString(), File.ReadAllText(Path.Combine(_folder, "received", "info.json")));
+        }
+
+        [Fact]
+        public void CommandThatThrowsComesBackFailed()
+        {
+            // with no file appender there is no log to send
+            LogManager.ResetConfiguration();
+            Assert.Equal(CommandStatus.Failed, RunCommands(new Command { Id = 9, Type = CommandType.SendLogs }).Single().Status);
         }
 
         [Fact]
