@@ -4,11 +4,11 @@
 # Mono's store and KioskApiUrls = the stand-in's address in Mono's user.config.
 # Usage: stubs/start.sh [COMMANDS.json]   (stubs/commands.json when none is given); Ctrl-C ends all.
 set -e
+commands=$(realpath "${1:-$(dirname "$0")/commands.json}")
 cd "$(dirname "$0")/.."
 root=$PWD
-port=${KIOSK_API_PORT:-8088}
+port=8088
 api=http://127.0.0.1:$port/api/
-commands=$(realpath "${1:-stubs/commands.json}")
 exe=$root/src/bin/Debug/net48/Watchdog.exe
 
 dotnet build src/Watchdog.csproj -v q -nologo

@@ -7,8 +7,6 @@ namespace Garvifen.Terminal.Watchdog.Remote
 {
     public partial class APIClient
     {
-        public const string GetShortToken = "/v1.0/Kiosk/Auth/GetShortToken";
-
         public T Get<T>(string resource)
         {
             var request = new RestRequest(resource, Method.GET);

@@ -28,6 +28,7 @@ namespace Garvifen.Terminal.Watchdog.Remote
         public const string SetWatchDogCommandStatus = "/v1.0/Kiosk/WatchDog/Command/SetWatchDogCommandStatus";
         public const string SaveWatchDogCommandLogs = "/v1.0/Kiosk/WatchDog/Command/SaveWatchDogCommandLogs";
         public const string SendWatchDogInfo = "/v1.0/Kiosk/WatchDog/Info/SendWatchDogInfo";
+        public const string GetShortToken = "/v1.0/Kiosk/Auth/GetShortToken";
 
         private Address[] _addresses = null;
         private Address[] Addresses
