@@ -20,9 +20,14 @@ namespace System.Deployment.Application
 
         public static ApplicationDeployment CurrentDeployment { get; } = new ApplicationDeployment();
 
-        public Version CurrentVersion => new Version(XDocument.Load(ManifestPath).Descendants(AsmV1 + "assemblyIdentity").First().Attribute("version").Value);
+        public Version CurrentVersion => new Version(ManifestValue(AsmV1 + "assemblyIdentity", "version"));
 
-        public Uri UpdateLocation => new Uri(XDocument.Load(ManifestPath).Descendants(AsmV2 + "deploymentProvider").First().Attribute("codebase").Value);
+        public Uri UpdateLocation => new Uri(ManifestValue(AsmV2 + "deploymentProvider", "codebase"));
+
+        private static string ManifestValue(XName element, string attribute)
+        {
+            return XDocument.Load(ManifestPath).Descendants(element).First().Attribute(attribute).Value;
+        }
 
         public event AsyncCompletedEventHandler UpdateCompleted;
 
