@@ -13,7 +13,7 @@ namespace Garvifen.Terminal.Watchdog
     public static class Win32
     {
         [DllImport("user32.dll")]
-        public static extern int SendMessage(IntPtr hWnd, uint Msg, long wParam, long lParam);
+        public static extern int SendMessage(IntPtr hWnd, uint Msg, IntPtr wParam, IntPtr lParam);
 
         /// <summary>
         /// Sent to a button handle, this makes it act as if clicked.

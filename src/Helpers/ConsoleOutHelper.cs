@@ -14,6 +14,7 @@ namespace Garvifen.Terminal.Watchdog.Helpers
                 EventHandler<ConsoleWriterEventArgs> writeLineHandler = (e, args) => { WriteLine(args, logger); };
                 writer.WriteEvent += writeHandler;
                 writer.WriteLineEvent += writeLineHandler;
+                var originalOut = Console.Out;
                 Console.SetOut(writer);
 
                 if (action != null)
@@ -23,6 +24,7 @@ namespace Garvifen.Terminal.Watchdog.Helpers
 
                 writer.WriteEvent -= writeHandler;
                 writer.WriteLineEvent -= writeLineHandler;
+                Console.SetOut(originalOut);
             }
         }
 
