@@ -12,17 +12,17 @@ namespace Garvifen.Terminal.Watchdog.Tasks
         public override string TaskName => "CheckingSystemErrorWindows";
 
         static DateTime _stampErrorWindow;
-        int clickOnceDelay;
+        int errorWindowDelay;
 
         protected override void Routine()
         {
             if (_stampErrorWindow <= DateTime.Now)
             {
-                var isWindowClickOnce = CheckErrorWindows();
+                var isErrorWindow = CheckErrorWindows();
 
-                _stampErrorWindow = DateTime.Now + TimeSpan.FromMilliseconds(clickOnceDelay);
+                _stampErrorWindow = DateTime.Now + TimeSpan.FromMilliseconds(errorWindowDelay);
 
-                if (isWindowClickOnce)
+                if (isErrorWindow)
                 {
                     Thread.Sleep(5000);
                     return;
@@ -32,7 +32,7 @@ namespace Garvifen.Terminal.Watchdog.Tasks
 
         public override void Run()
         {
-            clickOnceDelay = Main.Default.ErrorWindowDelay;
+            errorWindowDelay = Main.Default.ErrorWindowDelay;
             base.Run();
         }
 
@@ -40,9 +40,9 @@ namespace Garvifen.Terminal.Watchdog.Tasks
         {
             try
             {
-                if (WindowManager.PushErrorWindowOKButton(out var header, out var againWithOK))
+                if (WindowManager.PushErrorWindowOKButton(out var header, out var closed))
                 {
-                    Log.Info($"Знайдено вікно \"{header}\" і клікнуто {(againWithOK ? "close" : "OK")}.");
+                    Log.Info($"Знайдено вікно \"{header}\" і клікнуто {(closed ? "close" : "OK")}.");
                     return true;
                 }
             }
