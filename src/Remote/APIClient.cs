@@ -138,7 +138,6 @@ namespace Garvifen.Terminal.Watchdog.Remote
         
         public APIClient(IRestClient client, string uri, int kioskId, X509Certificate2 certificate)
         {
-                                       
             CurrentAddressIdx = Array.FindIndex(Addresses, a => a.Reachable == null || a.Reachable.Value);
             // Если все адреса недоступны
             if (CurrentAddressIdx == -1 && Addresses.Any())
@@ -164,7 +163,7 @@ namespace Garvifen.Terminal.Watchdog.Remote
 
             
             if (isSign && _certificate != null)
-                request.AddHeader("Sign", Sign((request.Parameters.First(x => x.Type == ParameterType.RequestBody).Value).ToString(), _certificate));
+                request.AddHeader("Sign", Sign(request.Parameters.First(x => x.Type == ParameterType.RequestBody).Value.ToString(), _certificate));
 
             if (Headers.Any())
             {
@@ -207,9 +206,9 @@ namespace Garvifen.Terminal.Watchdog.Remote
 
                     ChangeCurrentAddressStatus();
 
-                    var version = response?.Headers?.SingleOrDefault(x => x.Name == XTokenName)?.Value?.ToString();
-                    if (!string.IsNullOrEmpty(version) && version != XToken)
-                        XToken = version;
+                    var xToken = response?.Headers?.SingleOrDefault(x => x.Name == XTokenName)?.Value?.ToString();
+                    if (!string.IsNullOrEmpty(xToken) && xToken != XToken)
+                        XToken = xToken;
 
                     LastOnline = DateTime.Now;
 
@@ -253,9 +252,9 @@ namespace Garvifen.Terminal.Watchdog.Remote
 
                     ChangeCurrentAddressStatus();
 
-                    var version = response?.Headers?.SingleOrDefault(x => x.Name == XTokenName)?.Value?.ToString();
-                    if (!string.IsNullOrEmpty(version) && version != XToken)
-                        XToken = version;
+                    var xToken = response?.Headers?.SingleOrDefault(x => x.Name == XTokenName)?.Value?.ToString();
+                    if (!string.IsNullOrEmpty(xToken) && xToken != XToken)
+                        XToken = xToken;
 
                     LastOnline = DateTime.Now;
 
@@ -341,8 +340,7 @@ namespace Garvifen.Terminal.Watchdog.Remote
         private void OnUnauthorizedHandler(IRestRequest request)
         {
             Log.Info("Имеющейся токен невалидный. Получение нового токена для терминала..");
-            var temporaryToken = _shortToken.Get();
-            _shortToken.RefreshThisValue(temporaryToken);
+            _shortToken.RefreshThisValue(_shortToken.Get());
             request.Parameters.RemoveAll(x => x.Name == AuthHeaderName);
             request.AddHeader(AuthHeaderName, _shortToken.Get()?.AccessToken.ToString());
         }

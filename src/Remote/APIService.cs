@@ -86,8 +86,8 @@ namespace Garvifen.Terminal.Watchdog.Remote
             if (Client == null)
                 return;
 
-            var response = ArchiverSerializer.ArchiveObject(data);
-            Client.PostFile(APIClient.SaveWatchDogCommandLogs, fileName, response, new Parameter("id", watchDogCommandId, ParameterType.QueryString));
+            var archive = ArchiverSerializer.ArchiveObject(data);
+            Client.PostFile(APIClient.SaveWatchDogCommandLogs, fileName, archive, new Parameter("id", watchDogCommandId, ParameterType.QueryString));
         }
         
         /// <summary>
@@ -99,8 +99,8 @@ namespace Garvifen.Terminal.Watchdog.Remote
             if (Client == null)
                 return;
 
-            var response = ArchiverSerializer.ArchiveObject(info);
-            Client.Post(APIClient.SendWatchDogInfo, response);
+            var archive = ArchiverSerializer.ArchiveObject(info);
+            Client.Post(APIClient.SendWatchDogInfo, archive);
         }
 
         private APIClient CreateAPIClient()
