@@ -44,10 +44,10 @@ namespace Garvifen.Terminal.Watchdog
                     browserClient.DownloadProgressChanged += AdCheckForUpdateProgressChanged;
 
                     Logger.Info("Завантаження Application manifest...");
-                    string manifesData = browserClient.DownloadString(ad.UpdateLocation);
+                    string manifestData = browserClient.DownloadString(ad.UpdateLocation);
                     Logger.Info("Завантаження Application manifest завершено.");
 
-                    XDocument data = XDocument.Parse(RemoveBOM(manifesData));
+                    XDocument data = XDocument.Parse(RemoveBOM(manifestData));
 
                     XNamespace nameSpace = "urn:schemas-microsoft-com:asm.v1";
                     Version newVersion = new Version(data.Descendants(nameSpace + "assemblyIdentity")
@@ -122,9 +122,7 @@ namespace Garvifen.Terminal.Watchdog
                     // in the update thread. It's just a progress indicator so there isn't any real problem except this
                     // output may show up at the wrong point in the sequence and make debugging confusing. Possibly
                     // we should arrange to capture this and output it later.
-                    var result = $"Завантаження: {"Application manifest" }. " +
-                        $"{e.BytesReceived / 1024:D}K з {e.TotalBytesToReceive / 1024:D}K завантажено.";
-                    Logger.Info(result);
+                    Logger.Info($"Завантаження: Application manifest. {e.BytesReceived / 1024:D}K з {e.TotalBytesToReceive / 1024:D}K завантажено.");
                     _updateProgressPercentage = e.ProgressPercentage;
                 }
             }
@@ -211,8 +209,7 @@ namespace Garvifen.Terminal.Watchdog
         {
             if (e.ProgressPercentage != _updateProgressPercentage)
             {
-                var result = $"{GetProgressString(e.State)}: {e.BytesCompleted / 1024:D}K з {e.BytesTotal / 1024:D}K завантажено - {e.ProgressPercentage:D}%";
-                Logger.Info(result);
+                Logger.Info($"{GetProgressString(e.State)}: {e.BytesCompleted / 1024:D}K з {e.BytesTotal / 1024:D}K завантажено - {e.ProgressPercentage:D}%");
                 _updateProgressPercentage = e.ProgressPercentage;
             }
         }

@@ -42,19 +42,19 @@ namespace Garvifen.Terminal.Watchdog.Tasks
             {
                 if (WindowManager.PushUpdateButton())
                 {
-                    Log.Info($"Знайдено вікно \"Update Available\" і клікнуто ОК.");
+                    Log.Info("Знайдено вікно \"Update Available\" і клікнуто ОК.");
                     return true;
                 }
 
                 if (WindowManager.PushInstallButton("Application Install - Security Warning"))
                 {
-                    Log.Info($"Знайдено вікно \"Application Install - Security Warning\" і клікнуто Install.");
+                    Log.Info("Знайдено вікно \"Application Install - Security Warning\" і клікнуто Install.");
                     return true;
                 }
 
                 if (WindowManager.FindAndClickOkOnErrorWindow())
                 {
-                    Log.Info($"Знайдено вікно \"Cannot Start Application\" і клікнуто ОК.");
+                    Log.Info("Знайдено вікно \"Cannot Start Application\" і клікнуто ОК.");
                     return true;
                 }
             }
