@@ -13,8 +13,7 @@ namespace Garvifen.Terminal.Watchdog.Consts
         /// ErrorWindowDelay 180000 is three minutes if read as milliseconds. KioskApiUrls is one
         /// string split on semicolons, and its trailing semicolon yields an empty last entry. The
         /// ampersand in DontSendButtonCaption is escaped as &amp;amp; for XML and marks an access
-        /// key in the window caption, so it must stay to match the button text. Inside this
-        /// verbatim string, quotes are doubled.
+        /// key in the window caption, so it must stay to match the button text.
         /// </summary>
         public const String ConfigBack = @"<?xml version=""1.0"" encoding=""utf-8""?>
 <configuration>

@@ -10,8 +10,8 @@ namespace Garvifen.Terminal.Watchdog.Helpers
         {
             using (var writer = new ConsoleLogWriter())
             {
-                EventHandler<ConsoleWriterEventArgs> writeHandler = (e, args) => { Write(args, logger); };
-                EventHandler<ConsoleWriterEventArgs> writeLineHandler = (e, args) => { WriteLine(args, logger); };
+                EventHandler<ConsoleWriterEventArgs> writeHandler = (sender, args) => { Write(args, logger); };
+                EventHandler<ConsoleWriterEventArgs> writeLineHandler = (sender, args) => { WriteLine(args, logger); };
                 writer.WriteEvent += writeHandler;
                 writer.WriteLineEvent += writeLineHandler;
                 var originalOut = Console.Out;
